@@ -1,0 +1,7 @@
+namespace TlvLib.PacketParsers
+{
+    public interface IPacketPacker
+    {
+        byte[] Pack(object packet);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace TlvLib {
+    public class NewPacketEventArgs: EventArgs {
+        public object Packet { get; set; }
+
+        public NewPacketEventArgs(object packet) {
+            Packet = packet;
+        }
+    }
+}

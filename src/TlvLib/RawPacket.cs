@@ -1,0 +1,9 @@
+namespace TlvLib
+{
+    public struct RawPacket
+    {
+        public bool IsRequest;
+        public short MessageId;
+        public byte[] Payload;
+    }
+}

@@ -1,0 +1,8 @@
+namespace TlvLib.WeltaRia.Packet
+{
+    internal class DataReportReply
+    {
+        public uint SN;
+        public DataReportResult Result;
+    }
+}

@@ -1,0 +1,6 @@
+namespace TlvLib.WeltaRia
+{
+    internal class TvPacketPacker
+    {
+    }
+}
