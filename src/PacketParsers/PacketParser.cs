@@ -10,7 +10,7 @@ namespace TlvLib.PacketParsers
     {
         public override bool CanParse(RawPacket packet)
         {
-            return packet.MessageId == MessageType.SpeedMeasurementResult;
+            return packet.MessageId == PacketType.LicensePlateInfo;
         }
 
 

@@ -4,6 +4,7 @@ using MiscUtil.IO;
 
 namespace TlvLib.PacketParsers {
     public abstract class PacketParserBase : IPacketParser {
+        private static readonly bool CodePagesRegistered = RegisterCodePages();
         protected static Encoding GbkEncoding = Encoding.GetEncoding("GB2312");
         protected static Encoding AsciiEncoding = Encoding.ASCII;
         private Action<string> _logger;
@@ -18,6 +19,11 @@ namespace TlvLib.PacketParsers {
                 }
                 _logger = value;
             }
+        }
+
+        private static bool RegisterCodePages() {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            return true;
         }
 
         protected int CountNonZero(byte[] buffer) {
