@@ -79,8 +79,8 @@ namespace TlvLib {
                 handler.SetLogger(UiLogger);
                 OnNewConnectionEstablished(handler);
 
-                reader.Start();
                 reader.StatusReport += ReaderOnStatusReport;
+                reader.Start();
             } catch (ObjectDisposedException) {
                 return;
             } catch (SocketException) {}

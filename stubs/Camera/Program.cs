@@ -1,0 +1,60 @@
+// Stand-in for a road-traffic camera, run against a TlvLib Server:
+//   Camera HOST PORT SPEED LIMIT PLATE [PLATE...] [--image FILE]... [--wait SECONDS]
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+
+namespace TlvLib.Stubs {
+    public static class Program {
+        public static int Main(string[] args) {
+            var plates = new List<string>();
+            var images = new List<byte[]>();
+            var wait = 0;
+            for (var i = 4; i < args.Length; i++) {
+                if (args[i] == "--image") images.Add(File.ReadAllBytes(args[++i]));
+                else if (args[i] == "--wait") wait = int.Parse(args[++i]);
+                else plates.Add(args[i]);
+            }
+            if (args.Length < 5 || plates.Count == 0) {
+                Console.Error.WriteLine("usage: Camera HOST PORT SPEED LIMIT PLATE [PLATE...] [--image FILE]... [--wait SECONDS]");
+                return 2;
+            }
+            int speed = int.Parse(args[2]), limit = int.Parse(args[3]);
+
+            using var camera = new Camera(args[0], int.Parse(args[1]));
+            var acks = new HashSet<string>();
+            var allAcked = new ManualResetEventSlim();
+            var reader = new Thread(() => {
+                try {
+                    while (true) {
+                        var frame = camera.ReadFrame();
+                        Console.WriteLine("received " + Camera.Describe(frame));
+                        if (frame.IsResponse && frame.MessageId == 1000) {
+                            lock (acks) {
+                                acks.Add(System.Text.Encoding.ASCII.GetString(frame.Payload).TrimEnd('\0'));
+                                if (acks.Count == plates.Count) allAcked.Set();
+                            }
+                        }
+                    }
+                } catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException) {
+                    Console.WriteLine(ex is EndOfStreamException ? "the server closed the connection" : "connection lost: " + ex.Message);
+                    Environment.Exit(1);
+                }
+            }) { IsBackground = true };
+            reader.Start();
+
+            camera.SendStatus();
+            Console.WriteLine("sent camera status 1003");
+            for (var i = 0; i < plates.Count; i++) {
+                var id = Camera.PacketId(plates[i], i + 1);
+                camera.SendPlate(plates[i], speed, limit, id, images);
+                Console.WriteLine("sent plate report 1000: {0}, speed {1}/{2}, {3} image(s), packet id {4}", plates[i], speed, limit, images.Count, id);
+            }
+            allAcked.Wait();
+            Console.WriteLine("every plate acked");
+            Thread.Sleep(TimeSpan.FromSeconds(wait));
+            return 0;
+        }
+    }
+}
