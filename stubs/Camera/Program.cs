@@ -6,7 +6,7 @@ using System.IO;
 using System.Threading;
 
 namespace TlvLib.Stubs {
-    public static class Program {
+    internal static class Program {
         public static int Main(string[] args) {
             var plates = new List<string>();
             var images = new List<byte[]>();

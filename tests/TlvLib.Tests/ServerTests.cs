@@ -31,8 +31,9 @@ namespace TlvLib.Tests {
         }
 
         string WaitForLine(string text) {
-            while (_lines.TryTake(out var line, Timeout)) {
-                if (line.Contains(text)) return line;
+            var deadline = DateTime.Now + Timeout;
+            while (DateTime.Now < deadline) {
+                if (_lines.TryTake(out var line, 500) && line.Contains(text)) return line;
             }
             throw new TimeoutException("no line holding " + text);
         }

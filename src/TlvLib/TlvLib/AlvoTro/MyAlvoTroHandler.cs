@@ -16,6 +16,7 @@ namespace TlvLib.WeltaRia {
         private ReceiveHandler _rcvHandler;
         private Thread _thread;
         private CancellationTokenSource _cts;
+        private readonly EventWaitHandle _wait = new EventWaitHandle(false, EventResetMode.AutoReset);
         private ConcurrentDictionary<uint, CarInfo> _carInfosHistory = new ConcurrentDictionary<uint, CarInfo>();
 
         private BlockingCollection<CarInfo> _carInfosToBeSend =
@@ -87,7 +88,7 @@ namespace TlvLib.WeltaRia {
             var ep = (IPEndPoint)remoteEp;
             bool hasRegisterSucceed = false;
             TcpClient client = null;
-            EventWaitHandle wait = new EventWaitHandle(false, EventResetMode.AutoReset);
+            EventWaitHandle wait = _wait;
             while (true) {
                 try {
                     if (_cts.IsCancellationRequested) {
@@ -165,6 +166,7 @@ namespace TlvLib.WeltaRia {
         public void Stop() {
             if (_cts != null) {
                 _cts.Cancel();
+                _wait.Set();
             }
         }
 
