@@ -22,7 +22,7 @@ namespace TlvLib.Stubs {
             }
             int speed = int.Parse(args[2]), limit = int.Parse(args[3]);
 
-            using var camera = new Camera(args[0], int.Parse(args[1]));
+            var camera = new Camera(args[0], int.Parse(args[1]));
             var acks = new HashSet<string>();
             var allAcked = new ManualResetEventSlim();
             var reader = new Thread(() => {
@@ -44,12 +44,12 @@ namespace TlvLib.Stubs {
             }) { IsBackground = true };
             reader.Start();
 
+            Console.WriteLine("sending camera status 1003");
             camera.SendStatus();
-            Console.WriteLine("sent camera status 1003");
             for (var i = 0; i < plates.Count; i++) {
                 var id = Camera.PacketId(plates[i], i + 1);
+                Console.WriteLine("sending plate report 1000: {0}, speed {1}/{2}, {3} image(s), packet id {4}", plates[i], speed, limit, images.Count, id);
                 camera.SendPlate(plates[i], speed, limit, id, images);
-                Console.WriteLine("sent plate report 1000: {0}, speed {1}/{2}, {3} image(s), packet id {4}", plates[i], speed, limit, images.Count, id);
             }
             allAcked.Wait();
             Console.WriteLine("every plate acked");
