@@ -96,6 +96,12 @@ namespace TlvLib.Tests {
 
             StartFacade("");
             WaitFor(_events, "error 系统接入码为空");
+            _facade.Stop();
+
+            _platform.Dispose(); // no platform listening: an error, then a new try
+            StartFacade("CODE-1");
+            WaitFor(_events, "error Connection refused");
+            WaitFor(_events, "error Connection refused");
         }
 
         [Fact]

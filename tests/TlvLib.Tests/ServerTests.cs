@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -80,7 +81,7 @@ namespace TlvLib.Tests {
         }
 
         [Fact]
-        public void BadFramesAreReportedAndTheConnectionGoesOn() {
+        public void BadFramesAreReported() {
             var server = StartServer();
             using var camera = new Camera("127.0.0.1", _port);
 
