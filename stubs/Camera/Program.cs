@@ -29,10 +29,11 @@ namespace TlvLib.Stubs {
                 try {
                     while (true) {
                         var frame = camera.ReadFrame();
-                        Console.WriteLine("received " + Camera.Describe(frame));
+                        var line = Camera.Describe(frame);
+                        Console.WriteLine("received " + line);
                         if (frame.IsResponse && frame.MessageId == 1000) {
                             lock (acks) {
-                                acks.Add(System.Text.Encoding.ASCII.GetString(frame.Payload).TrimEnd('\0'));
+                                acks.Add(line); // one per packet id
                                 if (acks.Count == plates.Count) allAcked.Set();
                             }
                         }

@@ -16,14 +16,7 @@ namespace MiscUtil.IO {
         // As many bytes as the stream still holds, up to count.
         public byte[] ReadBytes(int count) {
             var buffer = new byte[count];
-            var read = 0;
-            int n;
-            while (read < count && (n = _stream.Read(buffer, read, count - read)) > 0) {
-                read += n;
-            }
-            if (read < count) {
-                Array.Resize(ref buffer, read);
-            }
+            Array.Resize(ref buffer, _stream.ReadAtLeast(buffer, count, throwOnEndOfStream: false));
             return buffer;
         }
 

@@ -41,11 +41,7 @@ namespace TlvLib.Tests {
         }
 
         static string WaitFor(BlockingCollection<string> lines, string text) {
-            var deadline = DateTime.Now + Timeout;
-            while (DateTime.Now < deadline) {
-                if (lines.TryTake(out var line, 500) && line.Contains(text)) return line;
-            }
-            throw new TimeoutException("nothing holding " + text);
+            return ServerTests.WaitFor(lines, text);
         }
 
         void Connect() {

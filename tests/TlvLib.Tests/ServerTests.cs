@@ -32,11 +32,15 @@ namespace TlvLib.Tests {
         }
 
         string WaitForLine(string text) {
+            return WaitFor(_lines, text);
+        }
+
+        internal static string WaitFor(BlockingCollection<string> lines, string text) {
             var deadline = DateTime.Now + Timeout;
             while (DateTime.Now < deadline) {
-                if (_lines.TryTake(out var line, 500) && line.Contains(text)) return line;
+                if (lines.TryTake(out var line, 500) && line.Contains(text)) return line;
             }
-            throw new TimeoutException("no line holding " + text);
+            throw new TimeoutException("nothing holding " + text);
         }
 
         LicensePlateInfo NextPlate() {
