@@ -210,9 +210,10 @@ namespace TlvLib
                     }
 
                     stateObj.Value = new byte[len];
+                    bytesRead = 0;
                 }
             }
-            else
+            if (!stateObj.IsReadingHeader)
             {
                 stateObj.ValueBytesCount += bytesRead;
 

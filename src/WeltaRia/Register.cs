@@ -23,7 +23,7 @@ namespace TlvLib.WeltaRia
                 var registrationPacket = TvPacketFactory.CreateRegistrationPacket();
                 Observable.Timer(TimeSpan.FromSeconds(10)).Subscribe(l =>
                                                                          {
-                                                                             if (!client.Connected)
+                                                                             if (result == null)
                                                                              {
                                                                                  client.Close();
                                                                              }

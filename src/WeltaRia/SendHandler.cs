@@ -103,7 +103,15 @@ namespace TlvLib.WeltaRia
                             _logger.ErrorException("组装数据上报包出现错误, 该数据包被丢弃", ex);
                             continue;
                         }
-                        TlvWriter.Write(_stream, dataReportPacket);
+                        try
+                        {
+                            TlvWriter.Write(_stream, dataReportPacket);
+                        }
+                        catch (IOException)
+                        {
+                            _carInfosToBeSend.Add(carInfo);
+                            throw;
+                        }
                         lastActiveTime = DateTime.Now;
                         _carInfosHistory.TryAdd(carInfo.SN, carInfo);
                     }

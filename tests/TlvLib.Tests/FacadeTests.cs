@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Loader;
 using System.Text;
 using System.Threading;
@@ -18,10 +19,12 @@ namespace TlvLib.Tests {
         static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
         readonly PlatformServer _platform = new PlatformServer(0, "CODE-1") { Log = _ => { } };
         readonly BlockingCollection<string> _events = new BlockingCollection<string>();
+        readonly int _port;
         Facade _facade;
 
         public FacadeTests() {
             _platform.Start();
+            _port = _platform.Port;
         }
 
         public void Dispose() {
@@ -31,7 +34,7 @@ namespace TlvLib.Tests {
 
         void StartFacade(string accessCode) {
             Configuration.AccessCode = accessCode;
-            _facade = new Facade(new IPEndPoint(IPAddress.Loopback, _platform.Port));
+            _facade = new Facade(new IPEndPoint(IPAddress.Loopback, _port));
             _facade.FirstRegisterSucceed += (s, e) => _events.Add("first");
             _facade.SecondRegisterSucceed += (s, e) => _events.Add("second");
             _facade.ConnectionEstablished += (s, e) => _events.Add("established");
@@ -98,6 +101,42 @@ namespace TlvLib.Tests {
             StartFacade("CODE-1");
             WaitFor(_events, "error Connection refused");
             WaitFor(_events, "error Connection refused");
+            _facade.Stop();
+
+            var silent = new TcpListener(IPAddress.Loopback, _port); // takes the connection, never replies
+            silent.Start();
+            try {
+                StartFacade("CODE-1");
+                WaitFor(_events, "error Unable to read data");
+            } finally {
+                silent.Stop();
+            }
+        }
+
+        [Fact]
+        public void RecordWhoseWriteFailsIsKeptToBeSent() {
+            var toBeSent = new BlockingCollection<CarInfo>();
+            var carInfo = new CarInfo { KKBH = Configuration.KKBH, CDBH = "1", FXBH = Configuration.FXBH, SBBH = Configuration.SBBH, CTHPHM = "川A12345", JGSJ = DateTime.Now, TXLJs = new string[0] };
+            toBeSent.Add(carInfo);
+            var stream = new BreakingStream(2); // the time sync and the heartbeat go out, the data report fails
+            new SendHandler(new ConcurrentDictionary<uint, CarInfo>(), toBeSent).Start(stream);
+
+            Assert.True(stream.Broken.Wait(Timeout));
+            Assert.True(toBeSent.TryTake(out var kept, Timeout), "the record was lost");
+            Assert.Same(carInfo, kept);
+        }
+
+        class BreakingStream : MemoryStream {
+            int _writesLeft;
+            public readonly ManualResetEventSlim Broken = new ManualResetEventSlim();
+            public BreakingStream(int writes) { _writesLeft = writes; }
+            public override void Write(byte[] buffer, int offset, int count) {
+                if (_writesLeft-- == 0) {
+                    Broken.Set();
+                    throw new IOException("Broken pipe");
+                }
+                base.Write(buffer, offset, count);
+            }
         }
 
         [Fact]

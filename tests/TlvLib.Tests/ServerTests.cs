@@ -81,6 +81,9 @@ namespace TlvLib.Tests {
             while (camera.ReadFrame().MessageId != 1004) {
                 Assert.True(DateTime.Now < deadline, "no heartbeat within 15 s");
             }
+            camera.SendFrame(1004, new byte[0]); // a frame with no payload, as a heartbeat answered
+            camera.SendPlate("川A22222", 40, 60, "after", new[] { new byte[] { 9 } });
+            Assert.Equal("川A22222", NextPlate().PlateNo);
             server.Stop();
         }
 
