@@ -54,12 +54,16 @@ namespace TlvLib.Tests {
             Assert.Equal("established", WaitFor(_events, ""));
         }
 
+        static CarInfo Car(string lane, string plate) {
+            return new CarInfo { KKBH = Configuration.KKBH, CDBH = lane, FXBH = Configuration.FXBH, SBBH = Configuration.SBBH, CTHPHM = plate, JGSJ = DateTime.Now, TXLJs = new string[0] };
+        }
+
         [Fact]
         public void RegistersUploadsAndSetsTheClock() {
             File.Delete("systemtime.log");
             Connect();
-            var first = new CarInfo { KKBH = Configuration.KKBH, CDBH = "1", FXBH = Configuration.FXBH, SBBH = Configuration.SBBH, CTHPHM = "川A12345", JGSJ = DateTime.Now, TXLJs = new string[0] };
-            var second = new CarInfo { KKBH = Configuration.KKBH, CDBH = "2", FXBH = Configuration.FXBH, SBBH = Configuration.SBBH, CTHPHM = "京B67890", JGSJ = DateTime.Now, TXLJs = new string[0] };
+            var first = Car("1", "川A12345");
+            var second = Car("2", "京B67890");
             _facade.SendData(first);
             _facade.SendData(second);
 
@@ -116,7 +120,7 @@ namespace TlvLib.Tests {
         [Fact]
         public void RecordWhoseWriteFailsIsKeptToBeSent() {
             var toBeSent = new BlockingCollection<CarInfo>();
-            var carInfo = new CarInfo { KKBH = Configuration.KKBH, CDBH = "1", FXBH = Configuration.FXBH, SBBH = Configuration.SBBH, CTHPHM = "川A12345", JGSJ = DateTime.Now, TXLJs = new string[0] };
+            var carInfo = Car("1", "川A12345");
             toBeSent.Add(carInfo);
             var stream = new BreakingStream(2); // the time sync and the heartbeat go out, the data report fails
             new SendHandler(new ConcurrentDictionary<uint, CarInfo>(), toBeSent).Start(stream);
