@@ -111,7 +111,7 @@ namespace TlvLib.Tests {
             silent.Start();
             try {
                 StartFacade("CODE-1");
-                WaitFor(_events, "error Unable to read data");
+                WaitFor(_events, "error Unable to read"); // the closed socket reads as aborted or as the end of the stream
             } finally {
                 silent.Stop();
             }
