@@ -78,7 +78,7 @@ namespace TlvLib {
                 var packetBuffer = _lpiReplyPacker.Pack(lpi.PacketId);
                 var packet = new RawPacket {
                     IsRequest = false,
-                    MessageId = 1000,
+                    MessageId = PacketType.LicensePlateInfoAck,
                     Payload = packetBuffer,
                 };
                 _packetReader.Send(packet);

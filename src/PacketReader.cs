@@ -49,7 +49,7 @@ namespace TlvLib
             RawPacket packet = new RawPacket
                                    {
                                        IsRequest = true,
-                                       MessageId = 1007,
+                                       MessageId = PacketType.TimeSync,
                                        Payload = timeSyncBytes
                                    };
 
@@ -61,7 +61,7 @@ namespace TlvLib
             RawPacket packet = new RawPacket
             {
                 IsRequest = true,
-                MessageId = 1004,
+                MessageId = PacketType.HeartBeat,
             };
 
             Send(packet);

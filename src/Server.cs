@@ -23,7 +23,7 @@ namespace TlvLib {
 
         public Server(int port) {
             _port = port;
-            _timer = new Timer((o) => Start(), null, -1, -1);
+            _timer = new Timer((o) => Start(), null, Timeout.Infinite, Timeout.Infinite);
         }
 
         public void Start() {

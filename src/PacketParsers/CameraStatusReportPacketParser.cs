@@ -9,7 +9,7 @@ using TlvLib.Packets;
 namespace TlvLib.PacketParsers {
     public class CameraStatusReportPacketParser : PacketParserBase {
         public override bool CanParse(RawPacket packet) {
-            return packet.MessageId == 1003;
+            return packet.MessageId == PacketType.CameraStatusReport;
         }
 
         public override object Parse(RawPacket packet) {

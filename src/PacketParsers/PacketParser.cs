@@ -106,7 +106,7 @@ namespace TlvLib.PacketParsers
                 var captureTime = ReadTime(reader);
                 int length = reader.ReadInt32();
 
-                if (length <= 0 || length > 20 * 1024 * 1024)
+                if (length <= 0 || length > Constants.MaxPacketSize)
                 {
                     string warn = "警告， 图片数据长度为 " + length;
                     Log(warn);
@@ -143,7 +143,7 @@ namespace TlvLib.PacketParsers
                 string format = AsciiEncoding.GetString(b, 0, i);
 
                 uint length = reader.ReadUInt32();
-                if (length > 20 * 1024 * 1024)
+                if (length > Constants.MaxPacketSize)
                 {
                     string error = "视频长度非法，长度为" + length;
                     Log(error);
