@@ -15,7 +15,7 @@ namespace TlvLib
 
         private readonly TcpClient _client;
         private TlvPacker _packer = new TlvPacker();
-        private TlvLib.PacketParsers.TimeSyncPacker _timeSyncPacker;
+        private TimeSyncPacker _timeSyncPacker;
         private object _sendLock = new object();
         private IDisposable _heartBeatTimerObserver;
         private IDisposable _timeSyncTimerObserver;

@@ -21,8 +21,7 @@ namespace TlvLib
                 bw.Write(packet.Payload);
             }
 
-            byte[] rawBytes = bytes.ToArray();
-            return rawBytes;
+            return bytes.ToArray();
         }
     }
 }

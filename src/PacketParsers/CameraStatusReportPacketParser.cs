@@ -31,7 +31,7 @@ namespace TlvLib.PacketParsers {
                 var directionCode = AsciiEncoding.GetString(codeBuffer, 0, index);
                 var cameraId = reader.ReadInt32();
                 var rawIp = reader.ReadInt32();
-                var ip = new IPAddress((long)(uint)rawIp).ToString();
+                var ip = new IPAddress((uint)rawIp).ToString();
 
                 var detectMethod = reader.ReadByte();
                 var stateCode = reader.ReadByte();

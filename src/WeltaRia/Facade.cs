@@ -77,18 +77,17 @@ namespace TlvLib.WeltaRia {
             }
         }
 
-        private void StartConnectThread(IPEndPoint reply) {
+        private void StartConnectThread(IPEndPoint remoteEp) {
             _cts = new CancellationTokenSource();
             _thread = new Thread(ConnectThread);
             _thread.IsBackground = true;
-            _thread.Start(reply);
+            _thread.Start(remoteEp);
         }
 
         private void ConnectThread(object remoteEp) {
             var ep = (IPEndPoint)remoteEp;
             bool hasRegisterSucceed = false;
             TcpClient client = null;
-            EventWaitHandle wait = _wait;
             while (true) {
                 try {
                     if (_cts.IsCancellationRequested) {
@@ -114,13 +113,13 @@ namespace TlvLib.WeltaRia {
                             _sendHandler = new SendHandler(_carInfosHistory, _carInfosToBeSend);
                             _sendHandler.ConnectionClosed += (sender, args) => {
                                                                OnConnectionClosed(EventArgs.Empty);
-                                                               wait.Set();
+                                                               _wait.Set();
                                                              };
                             _sendHandler.ErrorOccurred += (sender, args) => OnErrorOccurred(new EventArgs<Exception>(args.Value));
                             _rcvHandler = new ReceiveHandler(_carInfosHistory);
                             _rcvHandler.ConnectionClosed += (sender, args) => {
                                                                OnConnectionClosed(EventArgs.Empty);
-                                                               wait.Set();
+                                                               _wait.Set();
                                                             };
                             _rcvHandler.ErrorOccurred += (sender, args) => OnErrorOccurred(new EventArgs<Exception>(args.Value));
 
@@ -128,7 +127,7 @@ namespace TlvLib.WeltaRia {
                             _sendHandler.Start(stream);
                             _rcvHandler.Start(stream);
                             OnConnectionEstablished(EventArgs.Empty);
-                            wait.WaitOne();
+                            _wait.WaitOne();
                             _sendHandler.Stop();
                             _rcvHandler.Stop();
                             Thread.Sleep(1000);

@@ -147,8 +147,7 @@ namespace TlvLib.WeltaRia
             var diff = now - lastActiveTime;
             var idleTime = TimeSpan.FromMinutes(0.5);
 
-            var r = diff >= idleTime;
-            return r;
+            return diff >= idleTime;
         }
 
         private void SendHeartBeat()
