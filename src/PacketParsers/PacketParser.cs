@@ -97,8 +97,8 @@ namespace TlvLib.PacketParsers
             if (images <= 0)
             {
                 // 无车牌图片，只记录警告
-                string wanr = string.Format("警告，车牌图片数目为 {0}", images);
-                Log(wanr);
+                string warn = string.Format("警告，车牌图片数目为 {0}", images);
+                Log(warn);
             }
             ImageData[] imagesToPush = new ImageData[images];
             for (int j = 0; j < images; j++)

@@ -22,8 +22,8 @@ namespace TlvLib.WeltaRia.Unpacker
             }
 
             // get access code, skip type and version, so we start at index of 8
-            var acceesCodeLen = Helper.CountUptoWhiteSpace(buffer, 8, 0x20);
-            var accessCode = Configuration.TextEncoding.GetString(buffer, 8, acceesCodeLen);
+            var accessCodeLen = Helper.CountUptoWhiteSpace(buffer, 8, 0x20);
+            var accessCode = Configuration.TextEncoding.GetString(buffer, 8, accessCodeLen);
            
             
             // get result code
