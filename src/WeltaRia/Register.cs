@@ -12,9 +12,8 @@ namespace TlvLib.WeltaRia
     {
         public RegistrationResult RegistCore(IPEndPoint endpoint, bool isSecond)
         {
-            RegistrationResult result;
+            RegistrationResult result = null;
             var client = new TcpClient();
-            result = null;
             try
             {
                 client.Connect(endpoint);
